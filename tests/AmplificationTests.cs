@@ -66,7 +66,8 @@ namespace AlroFen.Tests
             var fr = NewResults(Midpoints.Length);
             double threshold = PellaRaAlg.CalcThresholdAlg(ref fr, Plate(Midpoints), Midpoints.Length, Cycles);
 
-            Assert.True(threshold > 0 && threshold < Plateau / 2);
+            // Low noise: the floor of 5 % of the smallest plateau sets the threshold.
+            Assert.Equal(0.05 * fr.Take(3).Min(r => r.SigmoidCoeff.N), threshold, 9);
             for (int w = 0; w < 3; w++)
             {
                 Assert.Equal(1, fr[w].Method);
