@@ -186,7 +186,7 @@ namespace AlroFen
             throw code switch
             {
                 ErrorCode.InvalidArgument => new ArgumentException(error),
-                ErrorCode.OutOfRange => new ArgumentOutOfRangeException(error),
+                ErrorCode.OutOfRange => new ArgumentOutOfRangeException(null, error),
                 _ => new Exception(error),
             };
         }
@@ -314,6 +314,7 @@ namespace AlroFen
                 // intensities goes through the default array marshaller rather than a CoTaskMem
                 // copy. Its expected layout is cycle-major (all wells for cycle 1, then cycle 2),
                 // so its length should be wellCount * cycleCount.
+                if (intensities.Length < wellCount * cycleCount) throw new ArgumentException("参数错误, 荧光值数量应该不少于孔数乘以循环数。");
                 var code = AlgInterface.CalcThresholdAlg(ptrFr, (nuint)fr.Length, intensities, (nuint)wellCount, (nuint)cycleCount, out var threshold);
                 ErrorHandle(code);
                 // A new array is assigned to fr, so any other reference to the old array keeps the
@@ -380,12 +381,11 @@ namespace AlroFen
             {
                 ptrFr = StructureListToPtr(fr);
                 ptrBv = Marshal.AllocCoTaskMem(sizeof(double) * fr.Length);
-                // Sized from wellCount * cycleCount, not intensities.Length; the Copy below
-                // overruns this buffer if intensities is longer. Example: 96 wells x 40 cycles
-                // needs 3840 doubles.
+                // Sized from wellCount * cycleCount, not intensities.Length, and the Copy below
+                // fills exactly that many values. Example: 96 wells x 40 cycles needs 3840 doubles.
                 ptrIntensities = Marshal.AllocCoTaskMem(sizeof(double) * wellCount * cycleCount);
                 ptrLines = Marshal.AllocCoTaskMem(sizeof(double) * wellCount * cycleCount);
-                Marshal.Copy(intensities, 0, ptrIntensities, intensities.Length);
+                Marshal.Copy(intensities, 0, ptrIntensities, wellCount * cycleCount);
                 // ptrBv receives one Ct per well and ptrLines the baseline-corrected curves in the
                 // same cycle-major layout as the input.
                 var code = AlgInterface.LinearBatchCalculateCt(ptrFr, (nuint)fr.Length, threshold, ptrIntensities, (nuint)wellCount,(nuint)cycleCount, ptrLines, ptrBv);
@@ -699,6 +699,7 @@ namespace AlroFen
                 ptrPoint = Marshal.AllocCoTaskMem(sizeof(double) * point.Length);
                 // One output value for each query point. x and y are allocated separately, but
                 // only x.Length is passed, so y must be at least as long.
+                if (y.Length < x.Length) throw new ArgumentException("参数错误, y 数据长度应该不小于 x。");
                 ptrResult = Marshal.AllocCoTaskMem(sizeof(double) * point.Length);
                 Marshal.Copy(x, 0, ptrX, x.Length);
                 Marshal.Copy(y, 0, ptrY, y.Length);

@@ -79,6 +79,7 @@ namespace AlroFen.Tests
             var flat = NewResults(2);
             Assert.Equal(-1, PellaRaAlg.CalcThresholdAlg(ref flat, Plate(new double[] { 0, 0 }), 2, Cycles));
             Assert.Throws<ArgumentException>(() => PellaRaAlg.CalcThresholdAlg(ref flat, Plate(Midpoints), Midpoints.Length, Cycles));
+            Assert.Throws<ArgumentException>(() => PellaRaAlg.CalcThresholdAlg(ref flat, Plate(new double[] { 0, 0 })[..Cycles], 2, Cycles));
         }
 
         [Fact]
@@ -110,6 +111,12 @@ namespace AlroFen.Tests
             Assert.Equal(3, fr[1].Startpoint);
             Assert.Equal(0.5, fr[3].FitParam[4], 0.1);
             for (int c = 0; c < 10; c++) Assert.InRange(corrected[c, 3], -1, 1);
+
+            // The first 30 cycles of the whole plate: the later cycles are left out.
+            var first = NewResults(Midpoints.Length);
+            var whole = NewResults(Midpoints.Length);
+            Assert.Equal(PellaRaAlg.LinearBatchCalculateCt(ref first, threshold, Plate(Midpoints)[..(30 * Midpoints.Length)], Midpoints.Length, 30, out _),
+                PellaRaAlg.LinearBatchCalculateCt(ref whole, threshold, Plate(Midpoints), Midpoints.Length, 30, out _));
         }
     }
 }

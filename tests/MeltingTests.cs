@@ -52,6 +52,7 @@ namespace AlroFen.Tests
             double[] sine = PellaRaAlg.CubicInterpolation(x, x.Select(Math.Sin).ToArray(), points);
             Assert.Equal(points.Select(Math.Sin), sine, (a, b) => Math.Abs(a - b) < 1e-3);
             Assert.Throws<ArgumentOutOfRangeException>(() => PellaRaAlg.CubicInterpolation(x, x, new[] { 6.1 }));
+            Assert.Throws<ArgumentException>(() => PellaRaAlg.CubicInterpolation(x, x[..4], points));
         }
     }
 }
