@@ -12,8 +12,7 @@ namespace AlroFen
     internal static class AlgInterface
     {
         /// <summary>
-        /// Every import names the library through this constant except TestFittingResult, which
-        /// repeats the literal, so a rename has to change both.
+        /// Every import names the library through this constant.
         /// </summary>
         private const string DllName = "PellaRaAlg.dll";
         
@@ -218,7 +217,7 @@ namespace AlroFen
 
         #region 结果测试(用来测试前端调用情况)
 
-        [DllImport("PellaRaAlg.dll", EntryPoint = "test_fitting_result", CallingConvention = Convention)]
+        [DllImport(DllName, EntryPoint = "test_fitting_result", CallingConvention = Convention)]
         internal static extern ErrorCode TestFittingResult(ref FittingResult fr);
 
         #endregion
