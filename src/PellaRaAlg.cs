@@ -373,26 +373,26 @@ namespace AlroFen
         public static double[] LinearBatchCalculateCt(ref FittingResult[] fr, double threshold, double[] intensities, int wellCount, int cycleCount, out double[,] baseLinearIntensities)
         {
             var ptrFr = IntPtr.Zero;
-            var ptrBv = IntPtr.Zero;
+            var ptrCt = IntPtr.Zero;
             var ptrIntensities = IntPtr.Zero;
             var ptrLines = IntPtr.Zero;
 
             try
             {
                 ptrFr = StructureListToPtr(fr);
-                ptrBv = Marshal.AllocCoTaskMem(sizeof(double) * fr.Length);
+                ptrCt = Marshal.AllocCoTaskMem(sizeof(double) * fr.Length);
                 // Sized from wellCount * cycleCount, not intensities.Length, and the Copy below
                 // fills exactly that many values. Example: 96 wells x 40 cycles needs 3840 doubles.
                 ptrIntensities = Marshal.AllocCoTaskMem(sizeof(double) * wellCount * cycleCount);
                 ptrLines = Marshal.AllocCoTaskMem(sizeof(double) * wellCount * cycleCount);
                 Marshal.Copy(intensities, 0, ptrIntensities, wellCount * cycleCount);
-                // ptrBv receives one Ct per well and ptrLines the baseline-corrected curves in the
+                // ptrCt receives one Ct per well and ptrLines the baseline-corrected curves in the
                 // same cycle-major layout as the input.
-                var code = AlgInterface.LinearBatchCalculateCt(ptrFr, (nuint)fr.Length, threshold, ptrIntensities, (nuint)wellCount,(nuint)cycleCount, ptrLines, ptrBv);
+                var code = AlgInterface.LinearBatchCalculateCt(ptrFr, (nuint)fr.Length, threshold, ptrIntensities, (nuint)wellCount,(nuint)cycleCount, ptrLines, ptrCt);
                 ErrorHandle(code);
                 PtrToStructureList(out fr, ptrFr, fr.Length);
                 double[] ctResult = new double[fr.Length];
-                Marshal.Copy(ptrBv, ctResult, 0, ctResult.Length);
+                Marshal.Copy(ptrCt, ctResult, 0, ctResult.Length);
                 // The result is indexed [cycle, well]; flat index c * wellCount + w means that
                 // with 96 wells, cycle 2 well 5 reads buffer[197].
                 baseLinearIntensities = new double[cycleCount, wellCount];
@@ -410,7 +410,7 @@ namespace AlroFen
             finally
             {
                 if (ptrFr != IntPtr.Zero) Marshal.FreeCoTaskMem(ptrFr);
-                if (ptrBv != IntPtr.Zero) Marshal.FreeCoTaskMem(ptrBv);
+                if (ptrCt != IntPtr.Zero) Marshal.FreeCoTaskMem(ptrCt);
                 if (ptrIntensities != IntPtr.Zero) Marshal.FreeCoTaskMem(ptrIntensities);
                 if (ptrLines != IntPtr.Zero) Marshal.FreeCoTaskMem(ptrLines);
             }
